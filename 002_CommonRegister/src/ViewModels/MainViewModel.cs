@@ -8,8 +8,8 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using CommonRegister.Helpers;
 using CommonRegister.Models;
-using DllWrapper;
-using DllWrapper.Weblog;
+using Register = DllWrapper.Register;
+using weblog = DllWrapper.Weblog.Register;
 
 namespace CommonRegister.ViewModels
 {

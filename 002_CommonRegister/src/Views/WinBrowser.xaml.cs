@@ -88,12 +88,12 @@ namespace CommonRegister.Views
 
         private void TextBlock_Buy_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            CommonUrlAction.Instance.Support();
+            CommonUrlAction.Instance.BuyProduct();
         }
 
         private void TextBlock_Support_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            CommonUrlAction.Instance.BuyProduct();
+            CommonUrlAction.Instance.Support();
         }
     }
 }
