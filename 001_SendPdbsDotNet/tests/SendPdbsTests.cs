@@ -11,7 +11,7 @@ namespace SendPdbsDotNet.Tests
     /// Runs sendPdbs.exe as a user does, against the DorteRo stand-in that stubs/DorteRo/start.sh
     /// started with the account below and the database testdb.
     /// </summary>
-    public class SendPdbsTests
+    public class SendPdbsTests : IDisposable
     {
         const string User = "tester@example.com";
         const string Password = "secret@1";
@@ -21,6 +21,8 @@ namespace SendPdbsDotNet.Tests
 
         readonly string work = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sendPdbs-" + Guid.NewGuid().ToString("N"))).FullName;
         readonly string app = "App" + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        public void Dispose() => Directory.Delete(work, true);
 
         static (int code, string output) Run(string workDir, params string[] args)
         {

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Windows;
+using System.Windows.Threading;
 
 namespace CommonRegister.Helpers
 {
@@ -19,7 +20,6 @@ namespace CommonRegister.Helpers
         public static string SmallErrorImagePath => ResourceRoot + "Images/smallError.png";
         public static string SuccessImagePath => ResourceRoot + "Images/success.png";
 
-        private static readonly object _lockObj = new object();
         private static ResourceDictionary _language;
 
         /// <summary>
@@ -27,17 +27,14 @@ namespace CommonRegister.Helpers
         /// </summary>
         public static void Init()
         {
-            Application.Current.Dispatcher.Invoke(new Action(() =>
+            OnUiThread(() =>
             {
-                lock (_lockObj)
+                if (_language == null)
                 {
-                    if (_language == null)
-                    {
-                        _language = Load(DefaultLanguage);
-                        Application.Current.Resources.MergedDictionaries.Add(_language);
-                    }
+                    _language = Load(DefaultLanguage);
+                    Application.Current.Resources.MergedDictionaries.Add(_language);
                 }
-            }));
+            });
         }
 
         /// <summary>
@@ -46,16 +43,31 @@ namespace CommonRegister.Helpers
         public static void InitLanguageResource(CultureInfo culture)
         {
             Init();
-            Application.Current.Dispatcher.Invoke(new Action(() =>
+            OnUiThread(() =>
             {
-                lock (_lockObj)
-                {
-                    var dictionary = Load(culture.Name) ?? Load(culture.TwoLetterISOLanguageName) ?? Load(DefaultLanguage);
-                    var merged = Application.Current.Resources.MergedDictionaries;
-                    merged[merged.IndexOf(_language)] = dictionary;
-                    _language = dictionary;
-                }
-            }));
+                var dictionary = Load(culture.Name) ?? Load(culture.TwoLetterISOLanguageName) ?? Load(DefaultLanguage);
+                var merged = Application.Current.Resources.MergedDictionaries;
+                merged[merged.IndexOf(_language)] = dictionary;
+                _language = dictionary;
+            });
+        }
+
+        /// <summary>
+        /// Runs at once on the UI thread. From another thread it is queued without waiting, ahead
+        /// of that thread's later Dispatcher.Invoke calls, so a static constructor that runs on a
+        /// worker thread never blocks on the UI thread.
+        /// </summary>
+        private static void OnUiThread(Action action)
+        {
+            var dispatcher = Application.Current.Dispatcher;
+            if (dispatcher.CheckAccess())
+            {
+                action();
+            }
+            else
+            {
+                dispatcher.BeginInvoke(DispatcherPriority.Send, action);
+            }
         }
 
         private static ResourceDictionary Load(string name)
