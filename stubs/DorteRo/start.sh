@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Starts the DorteRo stand-in (not the real server) on https://127.0.0.1:443 for sendPdbs.exe.
 # Usage: bash stubs/DorteRo/start.sh EMAIL PASSWORD DATABASE [DATABASE ...]
+# Installs what is missing (Mono, cert-sync, openssl, curl) from Debian's packages.
 # Makes a certificate for *.dortero.com that Mono trusts, maps DATABASE.dortero.com to 127.0.0.1
 # in /etc/hosts, and records the server's pid in $DORTERO_HOME/dortero.pid (stop: kill that pid).
 # Stored symbols land in $DORTERO_HOME/data/DATABASE/APP-VERSION/.
@@ -8,6 +9,10 @@ set -euo pipefail
 [ $# -ge 3 ] || { echo "usage: $0 EMAIL PASSWORD DATABASE [DATABASE ...]"; exit 2; }
 email=$1; password=$2; shift 2
 here=$(cd "$(dirname "$0")" && pwd)
+if ! dpkg -s mono-devel ca-certificates-mono openssl curl >/dev/null 2>&1; then
+  apt-get update
+  DEBIAN_FRONTEND=noninteractive apt-get install -y mono-devel ca-certificates-mono openssl curl
+fi
 home=${DORTERO_HOME:-/tmp/dortero}
 mkdir -p "$home/data"
 
