@@ -211,6 +211,7 @@ namespace SendPdbsDotNet
                                 using (ZipArchive zip = new ZipArchive(zipToOpen, ZipArchiveMode.Create))
                                 {
                                     DirectoryInfo folderInfo = new DirectoryInfo(folder);
+                                    HashSet<string> entryNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                                     foreach (string filter in filespec.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                                     {
                                         var fileInfoArray = folderInfo.GetFiles(filter, recursiveFlag ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
@@ -229,11 +230,12 @@ namespace SendPdbsDotNet
                                             foreach (FileInfo file in fileInfoArray)
                                             {
                                                 Console.WriteLine("adding '{0}'", file.FullName);
-                                                // Entries are stored under the bare file name, so
-                                                // with /s two files of the same name in different
-                                                // subfolders both land in the archive as duplicate
-                                                // entry names.
-                                                zip.CreateEntryFromFile(file.FullName, file.Name);
+                                                // Entries are stored under the bare file name. With
+                                                // /s a name already taken by a file in another
+                                                // subfolder is stored under its path relative to
+                                                // the search folder instead, e.g. "sub/MyApp.pdb".
+                                                string entryName = entryNames.Add(file.Name) ? file.Name : file.FullName.Substring(folderInfo.FullName.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Replace(Path.DirectorySeparatorChar, '/');
+                                                zip.CreateEntryFromFile(file.FullName, entryName);
                                                 ++zipCount;
                                                 // totalSize sums the uncompressed source files, not
                                                 // the zip, and is reported to the server as "size".
@@ -387,15 +389,15 @@ USAGE: sendPdbs.exe /u USER /p PASSWORD /a APPNAME {/v VERSION | /l LIBRARY} [/b
             }
 
             /// <summary>
-            /// The query values are not escaped, so an app name or version containing '&amp;', '#'
-            /// or spaces changes the query string.
+            /// The query values are escaped, so an app name or version may hold '&amp;', '#' or
+            /// spaces.
             /// </summary>
             public static bool RemoveSymbols(string database, string appName, string appVersion)
             {
                 string uri = string.Format(SymbolUriSpec, database)
-                    + string.Format("?dbName={0}", database)
-                    + string.Format("&appName={0}", appName)
-                    + string.Format("&appVersion={0}", appVersion)
+                    + string.Format("?dbName={0}", Uri.EscapeDataString(database))
+                    + string.Format("&appName={0}", Uri.EscapeDataString(appName))
+                    + string.Format("&appVersion={0}", Uri.EscapeDataString(appVersion))
                     ;
 
                 // remove symbols
@@ -495,9 +497,11 @@ USAGE: sendPdbs.exe /u USER /p PASSWORD /a APPNAME {/v VERSION | /l LIBRARY} [/b
                     }
                     // GetResponse throws on non-success statuses, which land in the catch, so the
                     // OK check only separates other 2xx and 3xx codes.
-                    var response = request.GetResponse() as HttpWebResponse;
-                    Console.WriteLine("Response = {0}", response.StatusDescription);
-                    return (response.StatusCode == HttpStatusCode.OK);
+                    using (var response = request.GetResponse() as HttpWebResponse)
+                    {
+                        Console.WriteLine("Response = {0}", response.StatusDescription);
+                        return (response.StatusCode == HttpStatusCode.OK);
+                    }
                 }
                 catch (Exception err)
                 {
@@ -521,11 +525,11 @@ USAGE: sendPdbs.exe /u USER /p PASSWORD /a APPNAME {/v VERSION | /l LIBRARY} [/b
                 return Http.Request(server, "DELETE");
             }
 
-            // Uri.EscapeUriString does not escape '+' character
+            // Uri.EscapeUriString does not escape the '+', '&' and '=' characters, which split form fields
             public static string EscapeUriStringAndPlusCharacters(string uri)
             {
                 string str = Uri.EscapeUriString(uri);
-                str = str.Replace("+", "%2B");
+                str = str.Replace("+", "%2B").Replace("&", "%26").Replace("=", "%3D");
                 return str;
             }
 
@@ -564,9 +568,11 @@ USAGE: sendPdbs.exe /u USER /p PASSWORD /a APPNAME {/v VERSION | /l LIBRARY} [/b
                             // percent-encodes non-ASCII characters, so no data is lost.
                             var requestData = new ASCIIEncoding().GetBytes(postData);
                             request.ContentLength = requestData.Length;
-                            var requestStream = request.GetRequestStream();
-                            requestStream.Write(requestData, 0, requestData.Length);
-                            requestStream.Close();
+                            using (var requestStream = request.GetRequestStream())
+                            {
+                                requestStream.Write(requestData, 0, requestData.Length);
+                                requestStream.Close();
+                            }
                         }
                     }
                     

@@ -51,7 +51,7 @@ namespace CommonRegister
 
         /// <summary>
         /// Runs on the UI thread through the dispatcher and blocks until the feedback window
-        /// closes; any exception while building or showing it is swallowed.
+        /// closes; any exception while building or showing it is logged.
         /// </summary>
         public void ShowFeedBackWin(CultureInfo culture,int pid, string info = "", Window owner = null)
         {
@@ -78,7 +78,7 @@ namespace CommonRegister
                         }
                         catch (Exception ex)
                         {
-
+                            WriteLog("ShowFeedBackWin exception:" + ex.Message);
                         }
                     }));
         }
@@ -167,7 +167,7 @@ namespace CommonRegister
                     s.Close();
                 }
                 // The temporary copy folder is removed only after the archive is closed, and only
-                // on success; an exception leaves it on disk.
+                // on success; an exception leaves it on disk and reaches the caller.
                 if (copy)
                 {
                     Directory.Delete(filesPath,true);
@@ -177,6 +177,7 @@ namespace CommonRegister
             catch (Exception ex)
             {
                 Console.WriteLine("Exception during processing {0}", ex);
+                throw;
             }
         }
 
@@ -226,22 +227,15 @@ namespace CommonRegister
                     if (Path.GetExtension(file).ToLower().Contains(fileType))
                     {
                         string saveFile = saveFilePath + "\\" + Path.GetFileName(file);
-                        // Existing files in the target are kept, so the overwrite flag never takes
-                        // effect and a leftover copy from an earlier run is packed instead of the
-                        // current file.
-                        if (!File.Exists(saveFile))
-                        {
-                            File.Copy(file, saveFile,true);
-                        }
+                        // A leftover copy from an earlier run is overwritten, so the current file
+                        // is packed.
+                        File.Copy(file, saveFile,true);
                     }
                 }
                 else
                 {
                     string saveFile = saveFilePath + "\\" + Path.GetFileName(file);
-                    if (!File.Exists(saveFile))
-                    {
-                        File.Copy(file, saveFile, true);
-                    }
+                    File.Copy(file, saveFile, true);
                 }
             }
         }   

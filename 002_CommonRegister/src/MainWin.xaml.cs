@@ -103,6 +103,14 @@ namespace CommonRegister
             {
                 viewModel.RgState = RegisterState.CanRegister;
                 WindowStartupLocation = WindowStartupLocation.CenterOwner;
+                // The startup location applies only when a window is first shown, so the open
+                // window is centred on its owner here; Win_SizeChanged keeps that centre when the
+                // form's size differs.
+                if (Owner != null)
+                {
+                    Left = Owner.Left + (Owner.ActualWidth - ActualWidth) / 2;
+                    Top = Owner.Top + (Owner.ActualHeight - ActualHeight) / 2;
+                }
             }
             else
             {

@@ -93,17 +93,16 @@ namespace CommonRegister.Views
                 bool ischeckLog = logsCheckBox.IsChecked.Value;
 
                 //邮箱地址保存
-                string emailText = emailTbox.Text;
+                string emailText = emailTbox.Text.Trim();
 
                 //问题描述内容保存
                 string contentext = "Q1:" + feedBackContentTxt1.Text + "/Q2:" + feedBackContentTxt2.Text + "/INFO:" + _info;
 
                 btn_Submit.IsEnabled = false;
                 
-                // The "sending" dialog runs on its own task. The send task below does not wait for
-                // it, so it may finish before the dialog exists. In that case a success leaves
-                // this window showing with no state change.
-                Task.Factory.StartNew(() => {FeedBackDialogHelpers.ShowDialogMessageBoxWin(this._language, FeedBackState.IsSending, this);});
+                // The "sending" dialog is queued on the UI thread at the send task's own priority
+                // before that task starts, so it exists before the task's result is shown in it.
+                Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send, new Action(() => {FeedBackDialogHelpers.ShowDialogMessageBoxWin(this._language, FeedBackState.IsSending, this);}));
                 // All file work and the send run off the UI thread. The values read from controls
                 // were copied into locals above, because controls may only be touched through the
                 // dispatcher.
@@ -134,17 +133,17 @@ namespace CommonRegister.Views
                             {
                                 foreach (string imgFilePath in imgNameFileList)
                                 {
-                                    // Files are copied by name only, so two images with the same
-                                    // file name from different folders overwrite each other. The
-                                    // zip then holds one of them.
-                                    System.IO.File.Copy(imgFilePath.ToString(), targetPath + "\\" + Path.GetFileName(imgFilePath), true);
+                                    // Files are copied by name. An image whose name is already
+                                    // taken, by the other image from another folder, gets its list
+                                    // index in front, so the zip holds both.
+                                    string imgTargetPath = targetPath + "\\" + Path.GetFileName(imgFilePath);
+                                    System.IO.File.Copy(imgFilePath.ToString(), File.Exists(imgTargetPath) ? targetPath + "\\" + imgNameFileList.IndexOf(imgFilePath) + "_" + Path.GetFileName(imgFilePath) : imgTargetPath, true);
                                 }
                             }
 
                             FeedBackCreateZipFile(targetPath, initialPath);             //创建zip压缩文件
                             // This path must match the name FeedBackCreateZipFile writes. If
-                            // zipping failed or was skipped, this path may point to a missing or
-                            // stale zip.
+                            // zipping failed, the exception skips the send and shows it failed.
                             filePath = initialPath + "\\attachement.zip";
 
                         }
@@ -154,8 +153,8 @@ namespace CommonRegister.Views
                             dirInfo.CreateSubdirectory("logFile");                             //创建与目标文件夹的同级目录
                             foreach (string imgFilePath in imgNameFileList)
                             {
-
-                                System.IO.File.Copy(imgFilePath.ToString(), targetPath + "\\" + Path.GetFileName(imgFilePath), true);
+                                string imgTargetPath = targetPath + "\\" + Path.GetFileName(imgFilePath);
+                                System.IO.File.Copy(imgFilePath.ToString(), File.Exists(imgTargetPath) ? targetPath + "\\" + imgNameFileList.IndexOf(imgFilePath) + "_" + Path.GetFileName(imgFilePath) : imgTargetPath, true);
                             }
 
                             FeedBackCreateZipFile(targetPath, initialPath);             //创建zip压缩文件
@@ -280,6 +279,7 @@ namespace CommonRegister.Views
             {
                 Console.WriteLine("Exception during processing {0}", ex);
                 LogHelper.WriteExceptionLog("Compress Exception during processing {0}", ex);
+                throw;
             }
         }
 
