@@ -571,7 +571,6 @@ USAGE: sendPdbs.exe /u USER /p PASSWORD /a APPNAME {/v VERSION | /l LIBRARY} [/b
                             using (var requestStream = request.GetRequestStream())
                             {
                                 requestStream.Write(requestData, 0, requestData.Length);
-                                requestStream.Close();
                             }
                         }
                     }
