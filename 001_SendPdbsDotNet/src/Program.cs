@@ -28,7 +28,6 @@ namespace SendPdbsDotNet
             String db = "";
             String filespec = "";
             String LIBRARY = "";
-            String RECURSE = "";
             String folder = ".";
             bool recursiveFlag = false;
             bool removeFlag = false;
@@ -471,7 +470,6 @@ USAGE: sendPdbs.exe /u USER /p PASSWORD /a APPNAME {/v VERSION | /l LIBRARY} [/b
 
                     Console.WriteLine("Uploading {0}", zipArchive);
 
-                    long zipSize = 0;
                     var request = System.Net.WebRequest.Create(url) as System.Net.HttpWebRequest;
                     request.Method = "PUT";
                     request.ContentType = @"application/zip, application/octet-stream";
@@ -483,7 +481,7 @@ USAGE: sendPdbs.exe /u USER /p PASSWORD /a APPNAME {/v VERSION | /l LIBRARY} [/b
                     using (Stream r = request.GetRequestStream())
                     {
                         // The file is streamed in 8000-byte chunks so the whole zip is never held
-                        // in memory. zipSize counts bytes sent but is not used afterwards.
+                        // in memory.
                         byte[] buffer = new byte[8000];
                         using (FileStream fs = new FileStream(zipArchive, FileMode.Open, FileAccess.Read))
                         {
@@ -491,7 +489,6 @@ USAGE: sendPdbs.exe /u USER /p PASSWORD /a APPNAME {/v VERSION | /l LIBRARY} [/b
                             while ((i = fs.Read(buffer, 0, buffer.Length)) > 0)
                             {
                                 r.Write(buffer, 0, i);
-                                zipSize += i;
                             }
                         }
                     }
