@@ -323,13 +323,13 @@ namespace CommonRegister.ViewModels
             string code = RegisterCode.TrimStart(" ".ToCharArray()).TrimEnd(" ".ToCharArray());
             // The pattern has no ^ or $ anchors, so any text that contains an address-shaped
             // substring passes.
-            bool flag1 = System.Text.RegularExpressions.Regex.IsMatch(email, @"[\w!#$%&'*+/=?^_`{|}~-]+(?:\.[\w!#$%&'*+/=?^_`{|}~-]+)*@(?:[\w](?:[\w-]*[\w])?\.)+[\w](?:[\w-]*[\w])?", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            bool isEmailValid = System.Text.RegularExpressions.Regex.IsMatch(email, @"[\w!#$%&'*+/=?^_`{|}~-]+(?:\.[\w!#$%&'*+/=?^_`{|}~-]+)*@(?:[\w](?:[\w-]*[\w])?\.)+[\w](?:[\w-]*[\w])?", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             // The code must be five letter-or-digit groups of 6-6-6-6-8 joined by hyphens, 36
             // characters in all, in either case.
-            bool flag2 = System.Text.RegularExpressions.Regex.IsMatch(code, @"^[A-Z0-9]{6}-[A-Z0-9]{6}-[A-Z0-9]{6}-[A-Z0-9]{6}-[A-Z0-9]{8}$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            bool isCodeValid = System.Text.RegularExpressions.Regex.IsMatch(code, @"^[A-Z0-9]{6}-[A-Z0-9]{6}-[A-Z0-9]{6}-[A-Z0-9]{6}-[A-Z0-9]{8}$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             // The e-mail is checked first. When it fails, the method returns without touching
             // IsRegisterCodeError, so an earlier code error flag stays as it was.
-            if (!flag1)
+            if (!isEmailValid)
             {
                 IsEmailAddressError = true;
                 RgErrorVisible = Visibility.Visible;
@@ -338,7 +338,7 @@ namespace CommonRegister.ViewModels
             IsEmailAddressError = false;
             RgErrorVisible = Visibility.Collapsed;
 
-            if (!flag2)
+            if (!isCodeValid)
             {
                 IsRegisterCodeError = true;
                 RgErrorVisible = Visibility.Visible;
@@ -348,9 +348,9 @@ namespace CommonRegister.ViewModels
             RgErrorVisible = Visibility.Collapsed;
             // This call runs before the state changes. If it returns false, only the error marker
             // is shown and the window stays in its current state.
-            bool flag = weblog.Instance().Register(email, code);
+            bool isAccepted = weblog.Instance().Register(email, code);
 
-            if (!flag)
+            if (!isAccepted)
             {
                 RgErrorVisible = Visibility.Visible;
                 return;
@@ -667,12 +667,12 @@ namespace CommonRegister.ViewModels
             return new string('*', code.Length - 4) + code.Substring(code.Length - 4);
         }
 
-        internal void RegisterEvent(object p, Register.RegisterResult q)
+        internal void RegisterEvent(object sender, Register.RegisterResult result)
         {
-            RegisterHelper.WriteLog(string.Format("RegisterEvent RegisterResult={0}", q));
+            RegisterHelper.WriteLog(string.Format("RegisterEvent RegisterResult={0}", result));
             // On any result other than Success, the stored registration is removed before
             // GetRegisterInfo runs. The details read next then come from the cleared state.
-            if (q != DllWrapper.Register.RegisterResult.Success)
+            if (result != DllWrapper.Register.RegisterResult.Success)
             {
                 weblog.Instance().RemoveRegisterInfo();
                 CommonUrlAction.Instance.UnRegisterSuccess();
@@ -680,7 +680,7 @@ namespace CommonRegister.ViewModels
             // This first GetRegisterInfo runs on the raising thread, so OnRegisterStateChanged
             // receives an up-to-date InfoModel. Success refreshes it again on the UI thread.
             GetRegisterInfo();
-            CommonUrlAction.Instance.OnRegisterStateChanged(q, InfoModel);
+            CommonUrlAction.Instance.OnRegisterStateChanged(result, InfoModel);
             // Dispatcher.Invoke blocks the raising thread until the UI work finishes. Bound
             // properties are therefore only set on the UI thread.
             Application.Current.Dispatcher.Invoke(
@@ -688,11 +688,11 @@ namespace CommonRegister.ViewModels
                 {
                     try
                     {
-                        // The switch compares int values. Any result not listed leaves the state
-                        // unchanged but still clears IsHasClickRegister.
-                        switch ((int)q)
+                        // Any result not listed leaves the state unchanged but still clears
+                        // IsHasClickRegister.
+                        switch (result)
                         {
-                            case (int)DllWrapper.Register.RegisterResult.Success:
+                            case DllWrapper.Register.RegisterResult.Success:
                                 // UI state and messages only change when the check was started by
                                 // the Register command. Results from other checks only update the
                                 // stored info and notify CommonUrlAction.
@@ -704,15 +704,15 @@ namespace CommonRegister.ViewModels
                                     RgState = RegisterState.RegisterSuccess;
                                 }
                                 break;
-                            case (int)DllWrapper.Register.RegisterResult.Failed:
-                            case (int)DllWrapper.Register.RegisterResult.InvalidCode:
+                            case DllWrapper.Register.RegisterResult.Failed:
+                            case DllWrapper.Register.RegisterResult.InvalidCode:
                                 if (IsHasClickRegister)
                                 {
                                     RgState = RegisterState.RegisterFailed;
                                     RegisterErrorInfo = Application.Current.TryFindResource("CommonRg_InvaliedCode").ToString();
                                 }
                                 break;
-                            case (int)DllWrapper.Register.RegisterResult.InvaliAccount:
+                            case DllWrapper.Register.RegisterResult.InvaliAccount:
                                 if (IsHasClickRegister)
                                 {
                                     RgState = RegisterState.BlackOrWithOutAccount;
@@ -725,7 +725,7 @@ namespace CommonRegister.ViewModels
                                                         Application.Current.Resources["CommonRg_ProductName"]);
                                 }
                                 break;
-                            case (int)DllWrapper.Register.RegisterResult.DeviceLimitExcceded:
+                            case DllWrapper.Register.RegisterResult.DeviceLimitExcceded:
                                 if (IsHasClickRegister)
                                 {
                                     RgState = RegisterState.BlackOrWithOutAccount;
@@ -738,7 +738,7 @@ namespace CommonRegister.ViewModels
                                                         Application.Current.Resources["CommonRg_ProductName"]);
                                 }
                                 break;
-                            case (int)DllWrapper.Register.RegisterResult.CodeLimitExceeded:
+                            case DllWrapper.Register.RegisterResult.CodeLimitExceeded:
                                 if (IsHasClickRegister)
                                 {
                                     RgState = RegisterState.BlackOrWithOutAccount;
@@ -749,7 +749,7 @@ namespace CommonRegister.ViewModels
                                         Application.Current.Resources["CommonRg_ProductName"]);
                                 }
                                 break;
-                            case (int)DllWrapper.Register.RegisterResult.Blacklist:
+                            case DllWrapper.Register.RegisterResult.Blacklist:
                                 if (IsHasClickRegister)
                                 {
                                     RgState = RegisterState.BlackOrWithOutAccount;
@@ -760,13 +760,13 @@ namespace CommonRegister.ViewModels
                                                         Application.Current.Resources["CommonRg_ProductName"]);
                                 }
                                 break;
-                            case (int)DllWrapper.Register.RegisterResult.OutOfNetWork:
+                            case DllWrapper.Register.RegisterResult.OutOfNetWork:
                                 if (IsHasClickRegister)
                                 {
                                     RgState = RegisterState.RegisterOutOffNetWork;
                                 }
                                 break;
-                            case (int)DllWrapper.Register.RegisterResult.RecordPcLimitExceed:
+                            case DllWrapper.Register.RegisterResult.RecordPcLimitExceed:
                                 if (IsHasClickRegister)
                                 {
                                     RgState = RegisterState.BlackOrWithOutAccount;
@@ -780,8 +780,8 @@ namespace CommonRegister.ViewModels
                                 }
                                 break;
                             // These results deliberately change nothing in the window.
-                            case (int)DllWrapper.Register.RegisterResult.eventNull:
-                            case (int)DllWrapper.Register.RegisterResult.EmailFormatError:
+                            case DllWrapper.Register.RegisterResult.eventNull:
+                            case DllWrapper.Register.RegisterResult.EmailFormatError:
                                 break;
                         }
                         // This is reset after every handled result, so only the first result after
