@@ -16,7 +16,7 @@ namespace CommonRegister
         /// Culture used later by the background validity callback; replaced on each
         /// AutoCheckRegisterState call.
         /// </summary>
-        private static CultureInfo _languageTP = new CultureInfo("en-us");
+        private static CultureInfo _autoCheckLanguage = new CultureInfo("en-us");
 
         /// <summary>
         /// Owner window for the prompt raised by the background check.
@@ -242,7 +242,7 @@ namespace CommonRegister
             // arrives before these lines will not show a prompt.
             DllWrapper.Weblog.Register.Instance().CheckRegisterInfoValid(false);
             IsAutoCheck = true;
-            _languageTP = culture;
+            _autoCheckLanguage = culture;
             owner = winOwner;
         }
 
@@ -365,8 +365,8 @@ namespace CommonRegister
                                     MainViewModel.Instance.RegisterErrorInfo = tempContent;
                                     MainWin win = new MainWin() { DataContext = MainViewModel.Instance };
                                     MainViewModel.Instance.InitImages();
-                                    MainViewModel.Instance.CurrentLanguage = _languageTP;
-                                    if (_languageTP.TwoLetterISOLanguageName == "ar")
+                                    MainViewModel.Instance.CurrentLanguage = _autoCheckLanguage;
+                                    if (_autoCheckLanguage.TwoLetterISOLanguageName == "ar")
                                     {
                                         win.FlowDirection = FlowDirection.RightToLeft;
                                     }
