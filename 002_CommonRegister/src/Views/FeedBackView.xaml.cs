@@ -108,7 +108,7 @@ namespace CommonRegister.Views
                 // dispatcher.
                 Task.Factory.StartNew(() =>
                 {
-                    bool isresult = false;
+                    bool isSent = false;
                     try
                     {
                         //获取日志目录
@@ -137,7 +137,7 @@ namespace CommonRegister.Views
                                     // taken, by the other image from another folder, gets its list
                                     // index in front, so the zip holds both.
                                     string imgTargetPath = targetPath + "\\" + Path.GetFileName(imgFilePath);
-                                    System.IO.File.Copy(imgFilePath.ToString(), File.Exists(imgTargetPath) ? targetPath + "\\" + imgNameFileList.IndexOf(imgFilePath) + "_" + Path.GetFileName(imgFilePath) : imgTargetPath, true);
+                                    System.IO.File.Copy(imgFilePath, File.Exists(imgTargetPath) ? targetPath + "\\" + imgNameFileList.IndexOf(imgFilePath) + "_" + Path.GetFileName(imgFilePath) : imgTargetPath, true);
                                 }
                             }
 
@@ -154,7 +154,7 @@ namespace CommonRegister.Views
                             foreach (string imgFilePath in imgNameFileList)
                             {
                                 string imgTargetPath = targetPath + "\\" + Path.GetFileName(imgFilePath);
-                                System.IO.File.Copy(imgFilePath.ToString(), File.Exists(imgTargetPath) ? targetPath + "\\" + imgNameFileList.IndexOf(imgFilePath) + "_" + Path.GetFileName(imgFilePath) : imgTargetPath, true);
+                                System.IO.File.Copy(imgFilePath, File.Exists(imgTargetPath) ? targetPath + "\\" + imgNameFileList.IndexOf(imgFilePath) + "_" + Path.GetFileName(imgFilePath) : imgTargetPath, true);
                             }
 
                             FeedBackCreateZipFile(targetPath, initialPath);             //创建zip压缩文件
@@ -167,7 +167,7 @@ namespace CommonRegister.Views
                         //移除之前创建的文件
                         if (Directory.Exists(targetPath))
                             Directory.Delete(targetPath, true);
-                        isresult = DllWrapper.FeedBack.FeedBack.SendMail(_pid, emailText, contentext, filePath);
+                        isSent = DllWrapper.FeedBack.FeedBack.SendMail(_pid, emailText, contentext, filePath);
                     }
                     catch
                     {
@@ -178,7 +178,7 @@ namespace CommonRegister.Views
                         // button is always re-enabled, so the user can retry.
                         Application.Current.Dispatcher.Invoke(new Action(() =>
                         {
-                            if (isresult)
+                            if (isSent)
                             {
                                 if (FeedBackDialogHelpers.dialogMessageBox != null)
                                 {
