@@ -1,5 +1,5 @@
 // Stand-in for the DorteRo server that sendPdbs.exe uploads symbols to; written from the client's
-// calls in 001_SendPdbsDotNet/src/Program.cs. It is not the real server.
+// calls in SendPdbsDotNet/src/Program.cs. It is not the real server.
 // Usage: DorteRo DATA_DIR CERT.pfx CERT_PASSWORD EMAIL:PASSWORD [EMAIL:PASSWORD ...]
 using System.Collections.Concurrent;
 using System.Net;
